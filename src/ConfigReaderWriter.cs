@@ -383,9 +383,8 @@ namespace ProgramInt
             {
                 if (filePath.EndsWith(MachineFileStrings.FileExtension))
                 {
-                    // This takes the last path segment; paths here use the Windows backslash
-                    // separator.
-                    string fileName = filePath.Split(@"\")[filePath.Split(@"\").Length - 1];
+                    // This takes the last path segment, whichever separator the platform uses.
+                    string fileName = Path.GetFileName(filePath);
                     fileName = fileName.Substring(0, fileName.IndexOf("."));
 
                     machFiles.Add(fileName);
@@ -531,7 +530,7 @@ namespace ProgramInt
             {
                 if (filePath.EndsWith(SequenceFileStrings.FileExtension))
                 {
-                    string fileName = filePath.Split(@"\")[filePath.Split(@"\").Length - 1];
+                    string fileName = Path.GetFileName(filePath);
                     fileName = fileName.Substring(0, fileName.IndexOf("."));
 
                     seqFiles.Add(fileName);
@@ -667,7 +666,7 @@ namespace ProgramInt
             {
                 if (filePath.EndsWith(ReferenceFileStrings.FileExtension))
                 {
-                    string fileName = filePath.Split(@"\")[filePath.Split(@"\").Length - 1];
+                    string fileName = Path.GetFileName(filePath);
                     fileName = fileName.Substring(0, fileName.IndexOf("."));
 
                     refFiles.Add(fileName);
@@ -882,7 +881,7 @@ namespace ProgramInt
         /// Get the default file for references
         /// </summary>
         /// <returns>the default reference file name</returns>
-        public static List<(string, string, string, string)> GetDefaultReferences()
+        public static List<(string ConnectionName, string SerialNumber, string MeterType, string ParaFileName)> GetDefaultReferences()
         {
             List<(string, string, string, string)> tempDefaults = new List<(string, string, string, string)>();
 
