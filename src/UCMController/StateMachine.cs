@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GeneralEventArg;
 using Parameters;
@@ -40,6 +41,12 @@ namespace UCMController
         /// The smallest pressure change, in psi, that a softness is measured from.
         /// </summary>
         private const double MinimumMeasuredChange = 0.5;
+
+        /// <summary>
+        /// The most the valves let down in a scan, as a fraction of capacity pressure, so that
+        /// the loop pressure, read a little later than the jack pressure, stays close to it.
+        /// </summary>
+        private const double MaxValveDropFraction = 0.006;
 
         private readonly ISwitchboard board;
         private readonly TimeSpan lookbackTime;
@@ -196,12 +203,13 @@ namespace UCMController
         }
 
         /// <summary>
-        /// Lets the load down, waits until the system has been settled at zero for the lookback
-        /// time, then stops controlling and the scan.
+        /// Lets the load down, in automatic control, waits until the system has been settled at
+        /// zero for the lookback time, then stops controlling and the scan.
         /// </summary>
         public async Task StopLoopAsync()
         {
             if (!Controlling) return;
+            DisengageManualControl();
             UpdateSetPoint(0, compression);
             var settledSince = DateTime.Now;
             while (DateTime.Now - settledSince < lookbackTime)
@@ -333,7 +341,6 @@ namespace UCMController
                 Overshoot = Math.Max(Overshoot, 100 * pastSetPoint / Math.Min(machine.Capacity, referenceCapacity));
             }
             MeasureSoftness(now);
-            Logger.Trace($"scan sp={SetPoint:F1} p={JackPress:F2} loop={LoopPress:F1} pump={board.PumpSpeed:F3} pos={board.PlungPos:F0} slow={board.SysSlowDrainValveState} dump={board.DumpValveState} settled={SystemSettled}");
             if (Controlling && CurrentAutomateState != AutomateState.InManualState && machine != null) Control(now);
             NewDataAvailable?.Invoke(this, EventArgs.Empty);
         }
@@ -390,23 +397,28 @@ namespace UCMController
                 SetActuators(PumpSpeedFor(error, pumpRatePerSpeed, pumpMinSpeed, pumpHorizon), true, true);
                 return;
             }
-            if (error < 0)
+            // larger drops go through the valves, bursts of both for the largest, a timed opening a
+            // scan; the plunger takes the rest
+            double valveDrop = MaxValveDropFraction * CapacityPressure;
+            if (-error > 2 * valveDrop)
             {
-                // larger drops go through the valves, a scan at a time; the plunger takes the rest
-                double drainPerScan = scan * JackPress;
-                if (-error > 2 * drainPerScan / SoftnessCalcs.GetControlDerivRatio(Softness(SoftnessTypes.ValveBurst), JackPress))
-                {
-                    SetActuators(0, false, false);
-                    return;
-                }
-                if (-error > 2 * drainPerScan / SoftnessCalcs.GetControlDerivRatio(Softness(SoftnessTypes.Valve), JackPress))
-                {
-                    SetActuators(0, false, true);
-                    return;
-                }
+                OpenValves(Math.Min(-error / 2, valveDrop), -error > 4 * valveDrop ? SoftnessTypes.ValveBurst : SoftnessTypes.Valve, scan);
+                return;
             }
             SetActuators(0, true, true);
             MovePlunger(error, plungerRatio, scan);
+        }
+
+        /// <summary>
+        /// Opens the slow-drain valve, with the dump valve for a burst, for as long as the drop
+        /// needs, at most a scan.
+        /// </summary>
+        private void OpenValves(double drop, SoftnessTypes valve, double scan)
+        {
+            double time = Math.Min(scan, drop * SoftnessCalcs.GetControlDerivRatio(Softness(valve), JackPress) / JackPress);
+            SetActuators(0, false, valve == SoftnessTypes.Valve);
+            Thread.Sleep(TimeSpan.FromSeconds(time));
+            SetActuators(0, true, true);
         }
 
         /// <summary>
