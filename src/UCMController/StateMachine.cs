@@ -286,7 +286,7 @@ namespace UCMController
         /// <exception cref="ApplicationException">None measured yet</exception>
         public double GetSoftness(SoftnessTypes type)
         {
-            if (!measuredSoftness.TryGetValue(type, out var samples) || samples.Count == 0) throw new ApplicationException("Softness not measured");
+            if (!measuredSoftness.TryGetValue(type, out var samples)) throw new ApplicationException("Softness not measured");
             return samples.Average();
         }
 
@@ -447,7 +447,7 @@ namespace UCMController
 
         private double Softness(SoftnessTypes type)
         {
-            if (measuredSoftness.TryGetValue(type, out var samples) && samples.Count > 0) return samples.Average();
+            if (measuredSoftness.ContainsKey(type)) return GetSoftness(type);
             return type switch
             {
                 SoftnessTypes.Plunger => machine.PlungerSoftness,
