@@ -1006,7 +1006,7 @@ namespace ProgramInt
             //Load file elements
             XElement doc = XElement.Load(defaultFileName);
 
-            foreach (XElement item in doc.Elements("reference"))
+            foreach (XElement item in doc.Elements("reference").ToList())
             {
                 item.Remove();
             }

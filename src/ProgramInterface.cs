@@ -480,6 +480,7 @@ namespace ProgramInt
                         ref References,
                       ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ComPorts)
                       );
+                UUTs.CollectionChanged -= UpdateSwitchboardUUTs;
                 UUTs.CollectionChanged += UpdateSwitchboardUUTs;
                 Logger.Trace("Switchboard Connected");
                 Controller = new UCMController.StateMachine(
@@ -1051,13 +1052,12 @@ namespace ProgramInt
                             }
                             else
                             {
-                                // The counts include every meter in each list, not only those with
-                                // a matching name. A count above 1 appends that number to the
-                                // serial number.
-                                var sameNameCount = OpenMeters.Select(x => x.Name == foundMeter.Name).ToList().Count;
-                                sameNameCount += UUTs.Select(x => x.meter.Name == foundMeter.Name).ToList().Count;
-                                sameNameCount += References.Select(x => x.Item1.Name == foundMeter.Name).ToList().Count;
-                                if (sameNameCount > 1) foundMeter.SerialNumber += sameNameCount.ToString();
+                                // The counts take the meters in each list with a matching name.
+                                // A count above 0 appends that number to the serial number.
+                                var sameNameCount = OpenMeters.Where(x => x.Name == foundMeter.Name).ToList().Count;
+                                sameNameCount += UUTs.Where(x => x.meter?.Name == foundMeter.Name).ToList().Count;
+                                sameNameCount += References.Where(x => x.Item1.Name == foundMeter.Name).ToList().Count;
+                                if (sameNameCount > 0) foundMeter.SerialNumber += sameNameCount.ToString();
                                 OpenMeters.Add(foundMeter);
                                 //verify S/N uniqueness (add some increment to the end if multiple meters of the same type lack S/Ns)
 
@@ -1159,20 +1159,20 @@ namespace ProgramInt
             {
                 // Removal indexes are processed from the highest down, so earlier indexes stay
                 // valid while items are removed. Removed meters return to OpenMeters.
-                if (!newUUTs.Contains((UUTs[i].name,UUTs[i].meter.SerialNumber, UUTs[i].UUTcapacity, UUTs[i].CapacityUnits, UUTs[i].ChannelID))) indexToRemove.Add(i);
+                if (!newUUTs.Contains((UUTs[i].name,UUTs[i].meter?.SerialNumber ?? "", UUTs[i].UUTcapacity, UUTs[i].CapacityUnits, UUTs[i].ChannelID))) indexToRemove.Add(i);
             }
             indexToRemove.Sort();
             indexToRemove.Reverse();
             foreach(int index in indexToRemove)
             {
-                OpenMeters.Add(UUTs[index].meter);
+                if (UUTs[index].meter != null) OpenMeters.Add(UUTs[index].meter);
                 UUTs.RemoveAt(index);
             }
             foreach(var newUUT in newUUTs)
             {
                 
                 Meters.IMeters meter=null;
-                if (UUTs.Select(x=>(x.name,x.meter.SerialNumber,x.UUTcapacity,x.CapacityUnits, x.ChannelID)).ToList().Contains((newUUT.name,newUUT.meterSerialNumber,newUUT.capacity,newUUT.units,newUUT.channelID))) continue;
+                if (UUTs.Select(x=>(x.name,x.meter?.SerialNumber ?? "",x.UUTcapacity,x.CapacityUnits, x.ChannelID)).ToList().Contains((newUUT.name,newUUT.meterSerialNumber,newUUT.capacity,newUUT.units,newUUT.channelID))) continue;
                 //find the meter from the list of open meters
 
                 if (newUUT.meterSerialNumber != "")
@@ -1199,7 +1199,7 @@ namespace ProgramInt
         {
             if (OpenMeters.Any(x => x.GetType() == typeof(Meters.DummyMeter))) OpenMeters.Remove(OpenMeters.Single(x => x.GetType() == typeof(Meters.DummyMeter)));
             OpenMeters.Add(new Meters.DummyMeter());
-            var currentUUTs = UUTs.Select(x => (x.name,x.meter.SerialNumber,x.UUTcapacity,x.CapacityUnits, x.ChannelID)).ToList();
+            var currentUUTs = UUTs.Select(x => (x.name,x.meter?.SerialNumber ?? "",x.UUTcapacity,x.CapacityUnits, x.ChannelID)).ToList();
             currentUUTs.Add(("Demo","Demo",capacitylbs,capacityUnits, ""));
             UpdateUUTList(currentUUTs);
 
@@ -1229,7 +1229,7 @@ namespace ProgramInt
                     //then look at all selected UUTs, find meterchannels that use the same meter
                     foreach (var uut in UUTs)
                     {
-                        if (uut.meter.GetType() == typeof(MeterChannel))
+                        if (uut.meter?.GetType() == typeof(MeterChannel))
                         {
                             //if the channels are on the same meter, then the switchboard should read that one from within the meter itself, instead of the normal way
                             if ((standard.Item1 as MeterChannel).meter == (uut.meter as MeterChannel).meter)
@@ -1322,7 +1322,7 @@ namespace ProgramInt
             {
                 //if anything goes wrong, send event so program doesnt just hang
                 FatalError(this, new GeneralEventArgs(ex.Message, 0));
-                StopRun();
+                if (CurrentRunState == RunState.Running) StopRun();
             }
         }
         /// <summary>
@@ -1387,13 +1387,13 @@ namespace ProgramInt
 			//perform setup checks
 			try
 			{
-				CurrentRunType = type;
-				CurrentRunState = RunState.Running;
 				if (Controller.GetMovingStatus())
 				{
 					FatalError(this, new GeneralEventArgs("Wait for plunger to finish retracting", 0));
 					return;
 				}
+				CurrentRunType = type;
+				CurrentRunState = RunState.Running;
 
 				await Task.CompletedTask;
 
@@ -1803,7 +1803,7 @@ namespace ProgramInt
                     CurrentExerciseRun++; //exercise runs are now unloading
 
                 }
-                else if (CurrentRunType == RunType.Exercise && Sequence[sequenceIndex].Item1 == safetyPointRatio * Sequence.Select(x => x.Item1).ToList().Max())
+                else if (CurrentRunType == RunType.Exercise && Sequence[sequenceIndex].Item1 == safetyPointRatio * Sequence.Select(x => x.Item1).ToList().Max() && uutIndex == 0)
                 {
                     if (ExerciseSafetyPointHoldFlag) throw new ApplicationException("Manual Entry Flag Thrown Unexpectedly");
                     ExerciseSafetyPointHoldFlag = true;
@@ -2124,8 +2124,9 @@ namespace ProgramInt
                         //if the meter is a meterchannel, and within the switchboard there is a spot where the switchbiard values replace the readings, then update the reading to the channel value from the switchboard
                         else if (UUTs[i].meter.GetType() == typeof(MeterChannel) && Switchboard.UUTsForSwitchboardToRead.Contains((UUTs[i].meter as MeterChannel, UUTs[i].ChannelID)))
                         {
-                            //only fill values if the switchboard has already filled the values.  This only lags behind by one reading.
+                            //only fill values if the switchboard has already filled the values; until then this set of readings is skipped.  This only lags behind by one reading.
                             if (Switchboard.CurrentReadingsForUUTsForSwitchboardToRead.Count== Switchboard.UUTsForSwitchboardToRead.Count) readings.Add((UUTs[i].name, Switchboard.CurrentReadingsForUUTsForSwitchboardToRead.Single(x => x.Item1 == UUTs[i].meter).Item2));
+                            else return;
                         }
                         else readings.Add((UUTs[i].name, (await UUTs[i].meter.ReadNetValueAsync(new List<string> {UUTs[i].ChannelID}))[0])); //get the reading
                     }
@@ -2153,9 +2154,13 @@ namespace ProgramInt
         /// <param name="e"></param>
         public void UUTReadErrorHandler(object sender, EventArgs e)
         {
-            // This blocks the calling thread until cleanup replaces the token source.
-            cancelSequence.Cancel();
-            while (cancelSequence.IsCancellationRequested) Thread.Sleep(500); //waith for the cancellation to have no longer been requested since slow clearing a queue.
+            // While a run is running, this cancels it and blocks the calling thread until cleanup
+            // replaces the token source. With no run, there is nothing to cancel.
+            if (CurrentRunState == RunState.Running)
+            {
+                cancelSequence.Cancel();
+                while (cancelSequence.IsCancellationRequested) Thread.Sleep(500); //waith for the cancellation to have no longer been requested since slow clearing a queue.
+            }
             FatalError(this, new GeneralEventArgs("Run Canceled.  UUT Read Error" + "\r" + "\r" + sender.ToString(), 0));
         }
 
@@ -2250,8 +2255,8 @@ namespace ProgramInt
                     return;
                 }
                 //the jack pressure should never be far above or below the previous set point a the beginning of the next point (except in exceptional circumstances)
-                if ((TotalSetPointLbs > 0 && Controller.LastSetPoint > 0 && Controller.Ascending && Controller.JackPress < Controller.LastSetPoint - UUTs.Max(x=>x.UUTcapacity) * 0.01)
-                    || (!Controller.Ascending && Controller.JackPress > Controller.LastSetPoint + UUTs.Max(x=>x.UUTcapacity) * 0.01))
+                if ((TotalSetPointLbs > 0 && Controller.LastSetPoint > 0 && Controller.Ascending && Controller.JackPress < Controller.LastSetPoint - UUTs.Select(x=>x.UUTcapacity).DefaultIfEmpty(ReferenceCapacity).Max() * 0.01)
+                    || (!Controller.Ascending && Controller.JackPress > Controller.LastSetPoint + UUTs.Select(x=>x.UUTcapacity).DefaultIfEmpty(ReferenceCapacity).Max() * 0.01))
                 {
                     Logger.Trace($"Run Canceled, Excessive Overshoot. JackPress: {Controller.JackPress}, LastSetPoint: {Controller.LastSetPoint}, Total Set Point: {TotalSetPointLbs}");
                     cancelSequence.Cancel();
@@ -2465,6 +2470,8 @@ namespace ProgramInt
             foreach (var meter in OpenMeters) if (meter != null) meter.Dispose();
             foreach (var meter in UUTs.Select(x => x.meter)) if (meter != null) meter.Dispose();
             KillReferenceReadings = true;
+            foreach (var reference in References) reference.Item1.Dispose();
+            if (Switchboard != null) Switchboard.Dispose();
         }
 
         /// <summary>

@@ -92,6 +92,10 @@ namespace ProgramInt.Tests
             Assert.Equal(new[] { "Sequence Max Load Over Machine Capacity", "Sequence Max Load Over UUT Capacity", "Sequence Max Load Over Reference Cell Capacity" }, FatalErrors);
             Assert.Empty(RunStates);
             Assert.False(Program.CalDataListRaw.Any());
+
+            Program.UpdateMachineParas("press");
+            RunToEnd(Program.StartRunAsync(ProgramInterface.RunType.Automated, new List<(double, double)> { (0, 0), (800, 0) }, true));
+            Assert.Equal(ProgramInterface.RunState.Complete, Program.CurrentRunState);
         }
 
         [Fact]

@@ -80,7 +80,9 @@ namespace ProgramInt.Tests
         [Fact]
         public void DefaultReferencesAreGivenBackByName()
         {
-            ConfigReaderWriter.WriteDefaultReferences(new List<(string, string, string, string)> { ("COM4", "8508A-1 Front", "Fluke 8508A", "cell1"), ("", "Demo", "Demo", "demoCell") });
+            var defaults = new List<(string, string, string, string)> { ("COM4", "8508A-1 Front", "Fluke 8508A", "cell1"), ("", "Demo", "Demo", "demoCell") };
+            ConfigReaderWriter.WriteDefaultReferences(defaults);
+            ConfigReaderWriter.WriteDefaultReferences(defaults);
 
             var references = ConfigReaderWriter.GetDefaultReferences();
             Assert.Equal(("COM4", "8508A-1 Front", "Fluke 8508A", "cell1"), (references[0].ConnectionName, references[0].SerialNumber, references[0].MeterType, references[0].ParaFileName));

@@ -58,6 +58,36 @@ namespace ProgramInt.Tests
             Program.UpdateUUTList(new List<(string, string, double, string, string)>());
             Assert.Equal(serial, Program.OpenMeters.Single().SerialNumber);
             Assert.Throws<ArgumentException>(() => Program.UpdateUUTList(new List<(string, string, double, string, string)> { ("x", "none", 1, "lbf", "") }));
+
+            var noMeter = new List<(string, string, double, string, string)> { ("x", "", 1, "lbf", "") };
+            Program.UpdateUUTList(noMeter);
+            Program.UpdateUUTList(noMeter);
+            Assert.Null(Program.UUTs.Single().meter);
+            Program.UpdateUUTList(new List<(string, string, double, string, string)>());
+            Assert.Equal(serial, Program.OpenMeters.Single().SerialNumber);
+        }
+
+        private class FailingMeter : MeterBase
+        {
+            public FailingMeter() : base("", "broken")
+            {
+            }
+
+            protected override double ReadGross(string channel) => throw new IOException("No answer");
+        }
+
+        [Fact]
+        public void UutReadErrorAtRestIsReportedAndReadingGoesOn()
+        {
+            Program.OpenMeters.Add(new FailingMeter());
+            Program.UpdateUUTList(new List<(string, string, double, string, string)> { ("broken", "broken", 10000, "lbf", "") });
+            WaitFor(() => FatalErrors.Count > 0, 10, "the read error");
+            Assert.Contains("No answer", FatalErrors[0]);
+
+            Program.UpdateUUTList(new List<(string, string, double, string, string)>());
+            Program.AddOrChangeDummyMeter(10000, "lbf");
+            Program.CurrentUUTsReadings = new List<(string, double)>();
+            WaitFor(() => Program.CurrentUUTsReadings.Any(x => x.Item1 == "Demo"), 5, "a UUT reading");
         }
 
         [Fact]

@@ -37,7 +37,9 @@ namespace ProgramInt.Tests
         {
             int safetyPoints = 0;
             var loadings = new List<int>();
-            Program.ExerciseSafetyPoint += (s, e) => { safetyPoints++; Program.ExerciseSafetyPointComplete(true); };
+            var gauge = Program.MeterSearch(new List<(string, (string, string))>(), new List<(string, (string, string), Func<string, string, Task<double>>)> { ("Manual", (null, null), (n, s) => Task.FromResult(0.0)) }).Single();
+            Program.UpdateUUTList(new List<(string, string, double, string, string)> { ("Demo", "Demo", 10000, "lbf", ""), ("gauge", gauge, 10000, "lbf", "") });
+            Program.ExerciseSafetyPoint += (s, e) => { safetyPoints++; Task.Delay(500).ContinueWith(t => Program.ExerciseSafetyPointComplete(true)); };
             Program.ExerciseRunComplete += (s, e) => loadings.Add(Program.CurrentExerciseRun);
 
             RunToEnd(Program.StartRunAsync(ProgramInterface.RunType.Exercise, 4000, true, 2, TimeSpan.Zero, true));
@@ -65,8 +67,17 @@ namespace ProgramInt.Tests
         {
             Program.WriteMachineParas(new MachineParameters("M1", 10000, "lbf", "2in2", 2, 5000, 0.007, 20, 4, 0.8, 1), "press");
             Program.UpdateMachineParas("press");
+            Program.UpdateUUTList(new List<(string, string, double, string, string)>());
+            var updates = new List<DateTime> { DateTime.Now };
+            Program.NewDataAvailable += (s, e) => { lock (updates) updates.Add(DateTime.Now); };
 
             RunToEnd(Program.StartRunAsync(type, 10000, true));
+
+            lock (updates)
+            {
+                updates.Add(DateTime.Now);
+                Assert.InRange(updates.Zip(updates.Skip(1), (a, b) => (b - a).TotalSeconds).Max(), 0, 2);
+            }
 
             Assert.Equal(ProgramInterface.RunState.Complete, Program.CurrentRunState);
             Assert.Empty(FatalErrors);
@@ -115,6 +126,11 @@ namespace ProgramInt.Tests
 
             Program.StopRun();
             RunToEnd(run);
+
+            Program.Switchboard.PlungMoveTo(-1000, 200);
+            Program.StartRunAsync(ProgramInterface.RunType.Automated, new List<(double, double)> { (0, 0), (1000, 0) }, true).Wait();
+            Assert.Equal("Wait for plunger to finish retracting", FatalErrors.Last());
+            Assert.Equal(ProgramInterface.RunState.Cancelled, Program.CurrentRunState);
         }
     }
 
