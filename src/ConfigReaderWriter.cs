@@ -299,7 +299,7 @@ namespace ProgramInt
                 // A single-valued entry that is absent from an older file is added before its
                 // value is set.
                 if (systemConfig.Element("Root").Element(element) == null) { systemConfig.Element("Root").Add(new XElement(element)); }
-                systemConfig.Element("Root").Element(element).Value = (string)data[0];
+                systemConfig.Element("Root").Element(element).Value = data[0];
             }
             else
             {
@@ -600,7 +600,7 @@ namespace ProgramInt
                     item.Item1 = Convert.ToDouble(element.Descendants(SequenceFileStrings.Load).ToList()[0].Value);
                     item.Item2 = Convert.ToDouble(element.Descendants(SequenceFileStrings.HoldTime).ToList()[0].Value);
 
-                    Sequence.Add((item));
+                    Sequence.Add(item);
                 }
 
                 return (sequenceName, Sequence, displayUnits);
@@ -900,7 +900,7 @@ namespace ProgramInt
                     {
                         // Fields cannot contain commas, since an extra comma changes the field
                         // count and ends the read.
-                        string[] value = (item.Value).Split(",");
+                        string[] value = item.Value.Split(",");
 
                         if (value.Length == 4)
                             tempDefaults.Add((value[0], value[1], value[2], value[3]));
@@ -944,17 +944,14 @@ namespace ProgramInt
         {
             if (!File.Exists(defaultFileName))
             {
-                if (!File.Exists(defaultFileName))
-                {
-                    File.Create(defaultFileName).Dispose();
+                File.Create(defaultFileName).Dispose();
 
-                    var doc = new XDocument(new XElement("Root",
-                                          new XElement(DefaultFileStrings.Machine, ""),
-                                          new XElement(DefaultFileStrings.Sequence, ""),
-                                          new XElement("reference", ",,,")));
+                var doc = new XDocument(new XElement("Root",
+                                      new XElement(DefaultFileStrings.Machine, ""),
+                                      new XElement(DefaultFileStrings.Sequence, ""),
+                                      new XElement("reference", ",,,")));
 
-                    doc.Save(defaultFileName);
-                }
+                doc.Save(defaultFileName);
             }
 
             //Load file elements
@@ -990,17 +987,14 @@ namespace ProgramInt
         {
             if (!File.Exists(defaultFileName))
             {
-                if (!File.Exists(defaultFileName))
-                {
-                    File.Create(defaultFileName).Dispose();
+                File.Create(defaultFileName).Dispose();
 
-                    var doc1 = new XDocument(new XElement("Root",
-                                          new XElement(DefaultFileStrings.Machine, ""),
-                                          new XElement(DefaultFileStrings.Sequence, ""),
-                                          new XElement("reference", ",,,")));
+                var doc1 = new XDocument(new XElement("Root",
+                                      new XElement(DefaultFileStrings.Machine, ""),
+                                      new XElement(DefaultFileStrings.Sequence, ""),
+                                      new XElement("reference", ",,,")));
 
-                    doc1.Save(defaultFileName);
-                }
+                doc1.Save(defaultFileName);
             }
 
             //Load file elements
@@ -1056,7 +1050,7 @@ namespace ProgramInt
             // The name must be non-empty, must have no invalid file name characters and must
             // contain no dot. The dot is excluded because the listing methods cut names at the
             // first dot, so "a.b.machine" would be listed as "a".
-            return !String.IsNullOrEmpty(name) && !(from x in Path.GetInvalidFileNameChars() select name.Contains(x)).Contains(true) && !name.Contains('.');
+            return !String.IsNullOrEmpty(name) && !(from x in invalidChars select name.Contains(x)).Contains(true) && !name.Contains('.');
 
         }
         #endregion
