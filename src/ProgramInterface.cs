@@ -400,7 +400,7 @@ namespace ProgramInt
                 if (!GetPossibleConfigurations().Contains(ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0])) throw new FileFormatException();
                 try
                 {
-                    if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] != "Demo")
+                    if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] != ConfigruationVersions.Demo)
                     {
                         var defaultCells = SearchForDefaultMeters();
                         foreach (var cell in defaultCells)
@@ -452,7 +452,7 @@ namespace ProgramInt
 
             try
             {
-                if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == "Demo")
+                if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == ConfigruationVersions.Demo)
                 {
                     Switchboard = new Switchboard.DevelopmentSwitchboard(
                         LoadPressureSensorCoeffs(),
@@ -461,7 +461,7 @@ namespace ProgramInt
                     References.Add((Switchboard.CurrentStandardReadings[0].Item1, Switchboard.CurrentStandardReadings[0].Item3));
                     Demo = true;
                 }
-                else if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == "v1")
+                else if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == ConfigruationVersions.v1)
                     Switchboard = new Switchboard.Switchboardv1(
                       LoadPressureSensorCoeffs(),
                       Convert.ToDouble(ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.PlungerRatio)[0]),
@@ -470,7 +470,7 @@ namespace ProgramInt
                         ref References,
                       ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ComPorts)
                       );
-                else if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == "v2")
+                else if (ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.ConfigurationVersion)[0] == ConfigruationVersions.v2)
                     Switchboard = new Switchboard.Switchboardv2(
                       LoadPressureSensorCoeffs(),
                       LoadPumpMinSpeedMap(),
