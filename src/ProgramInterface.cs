@@ -431,10 +431,9 @@ namespace ProgramInt
 
         public static List<string> GetPossibleConfigurations()
         {
-            var list = typeof(ConfigruationVersions).GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+            return typeof(ConfigruationVersions).GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
                 .Where(fi => fi.IsLiteral && !fi.IsInitOnly && fi.FieldType == typeof(string))
                 .Select(x => (string)x.GetRawConstantValue()).ToList();
-            return list;
         }
 
         //connects to a switchboard.  Uses pre-sets to determine type of switchboard to connect to.
@@ -973,8 +972,7 @@ namespace ProgramInt
                             {
                                 (int? meterId, int? meterTagId, bool meterConfigured) = GetT24MeterIdAndDataTag();
                                 if (!meterConfigured || !meterId.HasValue || !meterTagId.HasValue) continue;
-                                var t24 = (Meters.Mantracourt_T24_BSU)Activator.CreateInstance(type.Type, meterId.Value, meterTagId.Value);
-                                foundMeter = t24;
+                                foundMeter = (Meters.Mantracourt_T24_BSU)Activator.CreateInstance(type.Type, meterId.Value, meterTagId.Value);
                             }
                             //if fluke, disallow duplicates
                             else if (type.Type == typeof(Meters.Fluke_8508A))
@@ -1091,7 +1089,7 @@ namespace ProgramInt
             foreach(var meter in data)
             {
                 if (typeof(IMeters_UI_Reading).IsAssignableFrom(Meters.MeterTypes.TypeList.Single(x=>x.Name == meter.MeterType).Type)) continue; //we cant use ui readable meters as defaults
-                var _ = MeterSearch(new List<(string, (string ComPort, string SerialNum))>() { (meter.MeterType, (meter.ConnectionName, meter.SerialNumber)) });
+                MeterSearch(new List<(string, (string ComPort, string SerialNum))>() { (meter.MeterType, (meter.ConnectionName, meter.SerialNumber)) });
                 // Each default meter must be found, or startup raises IOException.
                 if (OpenMeters.Count > 0)
                 {
@@ -2414,7 +2412,7 @@ namespace ProgramInt
             foreach (var sn in UUTsToTare)
             {
                 foreach (var UUT in UUTs.Where(x => x.meter.SerialNumber == sn)) UUT.meter.Tare();
-            };
+            }
         }
 
         /// <summary>
@@ -2510,8 +2508,7 @@ namespace ProgramInt
 
             try
             {
-                var plungerSpeedMapList = new List<string>();
-                plungerSpeedMapList = ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.PlungerSpeedMap);
+                var plungerSpeedMapList = ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.PlungerSpeedMap);
                 double[,] map = new double[plungerSpeedMapList.Count, 2]; //initialize an empty matrix for the loaded map
                 //convert the given file data into a usable 2D array
                 for (int i = 0; i < plungerSpeedMapList.Count; i++)
@@ -2540,8 +2537,7 @@ namespace ProgramInt
 
             try
             {
-                var pumpMinSpeedMapList = new List<string>();
-                pumpMinSpeedMapList = ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.PumpMinSpeedMap);
+                var pumpMinSpeedMapList = ConfigReaderWriter.ReadSysConfig(ConfigReaderWriter.ConfigurationDataTypes.PumpMinSpeedMap);
                 double[,] map = new double[pumpMinSpeedMapList.Count, 2]; //initialize an empty matrix for the loaded map
                 //convert the given file data into a usable 2D array
                 for (int i = 0; i < pumpMinSpeedMapList.Count; i++)
@@ -2706,7 +2702,7 @@ namespace ProgramInt
             Converter<(double, CalibrationCalcs.CalibrationCalcs.LoadUnits), (double, CalibrationCalcs.CalibrationCalcs.LoadUnits)> readingToLoad = x => (Helpers.UnitsHelpers.ConvertUnits(Parameters.ParameterCalculations.ConvertToLbs(x.Item1, calDataRaw[0][0].Item3[0].referenceReadings[0].Item3), "lbf", x.Item2.name), x.Item2);
             Converter<(double, CalibrationCalcs.CalibrationCalcs.LoadUnits), (double, CalibrationCalcs.CalibrationCalcs.LoadUnits)> loadToReading = x => (Parameters.ParameterCalculations.ConvertToMVV(Helpers.UnitsHelpers.ConvertUnits(x.Item1, x.Item2.name, "lbf"), calDataRaw[0][0].Item3[0].referenceReadings[0].Item3), x.Item2);
             Converter<(double, CalibrationCalcs.CalibrationCalcs.LoadUnits), (double, CalibrationCalcs.CalibrationCalcs.LoadUnits)> zeroLoad = x => (0, x.Item2);
-            Converter<(double, CalibrationCalcs.CalibrationCalcs.TempUnits), (double, CalibrationCalcs.CalibrationCalcs.LoadUnits)> zeroTemp = x => (0, (CalibrationCalcs.CalibrationCalcs.LoadUnits)CalibrationCalcs.CalibrationCalcs.PoundForce);
+            Converter<(double, CalibrationCalcs.CalibrationCalcs.TempUnits), (double, CalibrationCalcs.CalibrationCalcs.LoadUnits)> zeroTemp = x => (0, CalibrationCalcs.CalibrationCalcs.PoundForce);
 
             for (int i = 0; i < calDataRaw.Count; i++)
             {
