@@ -611,7 +611,7 @@ namespace ProgramInt
             }
         }
 
-        public static void WriteSequence(string name, List<(double, double)> sequence,string dipslayUnits)
+        public static void WriteSequence(string name, List<(double, double)> sequence,string displayUnits)
         {
             // An empty name overwrites the current default sequence file. If GetDefaultFileName
             // returns null, nothing is written.
@@ -632,7 +632,7 @@ namespace ProgramInt
 
             XElement sequenceXML = new XElement("sequence");
 
-            XElement displayUnitsXML= new XElement(SequenceFileStrings.DisplayUnits,dipslayUnits);
+            XElement displayUnitsXML= new XElement(SequenceFileStrings.DisplayUnits,displayUnits);
 
             for (int i = 0; i < sequence.Count; i++)
             {

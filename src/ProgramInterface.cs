@@ -699,11 +699,11 @@ namespace ProgramInt
                 try
                 {
                     //first try for already connected meter
-                    var cellSN = OpenMeters.Single(x => x.SerialNumber == cell.SerialNumber);
-                    var cellType = cellSN.GetType();
-                    if (cellType == typeof(MeterChannel)) cellType = ((MeterChannel)cellSN).meter.GetType();
+                    var cellMeter = OpenMeters.Single(x => x.SerialNumber == cell.SerialNumber);
+                    var cellType = cellMeter.GetType();
+                    if (cellType == typeof(MeterChannel)) cellType = ((MeterChannel)cellMeter).meter.GetType();
                     if (!Meters.MeterTypes.TypeList.Single(x => x.Type == cellType).CanBeStandard) throw new ArgumentException("Meter not capable of being a standard");
-                    tempReferences.Add((cellSN, ConfigReaderWriter.LoadReferenceParas(cell.LoadCellParaName)));
+                    tempReferences.Add((cellMeter, ConfigReaderWriter.LoadReferenceParas(cell.LoadCellParaName)));
                 }
                 catch (FileFormatException)
                 {
@@ -935,7 +935,7 @@ namespace ProgramInt
         {
 
 
-            List<string> dummyList = new List<string>();
+            List<string> foundSerialNumbers = new List<string>();
             //check for open connections -- all open connections should be maintained except those being actively sought to be closed
             for (int i = OpenMeters.Count-1; i >= 0; i--)
             {
@@ -999,14 +999,14 @@ namespace ProgramInt
                                 {
                                     var channelMeter = new MeterChannel(foundMeter, channel);
                                     OpenMeters.Add(channelMeter);
-                                    dummyList.Add(channelMeter.SerialNumber);
+                                    foundSerialNumbers.Add(channelMeter.SerialNumber);
                                 }
                             }
                             else
                             {
                                 OpenMeters.Add(foundMeter);
                                 
-                                dummyList.Add(foundMeter.SerialNumber);
+                                foundSerialNumbers.Add(foundMeter.SerialNumber);
                             }
 
 
@@ -1026,7 +1026,7 @@ namespace ProgramInt
                 }
             }
 
-            if (UIReadingMeters == null) return dummyList;
+            if (UIReadingMeters == null) return foundSerialNumbers;
             foreach (var meter in UIReadingMeters)
             {
                 foreach (var type in types)
@@ -1045,7 +1045,7 @@ namespace ProgramInt
                                 {
                                     var channelMeter = new MeterChannel(foundMeter, channel);
                                     OpenMeters.Add(channelMeter);
-                                    dummyList.Add(channelMeter.SerialNumber);
+                                    foundSerialNumbers.Add(channelMeter.SerialNumber);
                                 }
                             }
                             else
@@ -1059,11 +1059,11 @@ namespace ProgramInt
                                 OpenMeters.Add(foundMeter);
                                 //verify S/N uniqueness (add some increment to the end if multiple meters of the same type lack S/Ns)
 
-                                dummyList.Add(foundMeter.SerialNumber);
+                                foundSerialNumbers.Add(foundMeter.SerialNumber);
                             }
                             // When the meter was named with a specific port or serial, the search
                             // stops after the first successful instance.
-                            if (meter.data != (null, null)) return dummyList; //if the meter is specified, we dont need to look for more
+                            if (meter.data != (null, null)) return foundSerialNumbers; //if the meter is specified, we dont need to look for more
                         }
                         catch (ApplicationException)
                         {
@@ -1074,7 +1074,7 @@ namespace ProgramInt
                     }
                 }
             }
-            return dummyList;
+            return foundSerialNumbers;
         }
         /// <summary>
         /// Connect to a series of tools, one of each meter type, and save the connection based on serial number.
