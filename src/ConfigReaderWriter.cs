@@ -573,9 +573,9 @@ namespace ProgramInt
             {
                 XElement sequenceXML = XElement.Load(filePath);
 
-                sequenceName = sequenceXML.Element("sequenceName").Value;
+                sequenceName = sequenceXML.Element(SequenceFileStrings.SequenceName).Value;
 
-                XElement seqXML = sequenceXML.Element("sequence");
+                XElement seqXML = sequenceXML.Element(SequenceFileStrings.Sequence);
 
                 string displayUnits = sequenceXML.Element(SequenceFileStrings.DisplayUnits).Value;
 
@@ -630,7 +630,7 @@ namespace ProgramInt
                 File.Create(filePath).Dispose();
             }
 
-            XElement sequenceXML = new XElement("sequence");
+            XElement sequenceXML = new XElement(SequenceFileStrings.Sequence);
 
             XElement displayUnitsXML= new XElement(SequenceFileStrings.DisplayUnits,displayUnits);
 
